@@ -4,6 +4,7 @@ using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Sons.Ai.Vail;
+using Sons.Gameplay;
 using UnityEngine;
 using BelneTro.SotfCommon;
 using TirelessKelvin.Logic;
@@ -56,6 +57,29 @@ internal static class BetweenTasks
             Plugin.Logger.LogInfo($"Kelvin between tasks of a work order: waits up to {Plugin.WaitForWorkSeconds.Value:0.#} s for the next one before idling, sits {(Plugin.NoSitDuringWorkOrders.Value ? "held for the whole order" : "as idles")} ({msg}).");
         else
             Plugin.Logger.LogWarning($"Kelvin between tasks of a work order: only {msg}; the missing ones keep the game's behaviour.");
+    }
+
+    // Kelvin's start: the first Kelvin of a game finds the game's groups and work orders; each Kelvin is seen.
+    [HarmonyPatch(typeof(Robby), nameof(Robby.Start)), HarmonyPostfix]
+    private static void Started(Robby __instance)
+    {
+        if (MassOrder.Count == 0)
+        {
+            Find();
+            OrderLog.WaitShown = false;
+        }
+        MassOrder.Seen(__instance);
+    }
+
+    // His first work order among his overrides, or null.
+    internal static VailControllerOverride WorkOrder(VailActor actor)
+    {
+        var held = actor._overrideControllers;
+        for (var i = 0; held != null && i < held.Count; i++)
+        {
+            if (held[i] != null && WorkOrders.Contains(held[i].Pointer)) return held[i];
+        }
+        return null;
     }
 
     private static void Prefix(VailActor __instance, out bool __state)

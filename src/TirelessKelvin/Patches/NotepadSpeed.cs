@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BelneTro.SotfCommon;
+using BepInEx.Logging;
 using HarmonyLib;
 using Sons.Gameplay;
 using TirelessKelvin.Logic;
@@ -31,6 +32,40 @@ internal static class NotepadSpeed
     private static bool _playerShown;
     private static bool _playerWarned;
     private static bool _playerSpedThisOrder;
+
+    // Each frame: Kelvin's, the notepad's and the local player's animators, at the multiplier while in the notepad's
+    // states. 0 or less and 1 are the game's speed, and so is the mod off.
+    private static void Postfix(Robby __instance)
+    {
+        var speed = Plugin.NotepadSpeed.Value;
+        var on = Plugin.Enabled.Value && speed > 0f && speed != 1f;
+        var kelvin = __instance._animator == null ? 0 : Tune(__instance._animator, 0, Kelvin, on, speed, "Kelvin's");
+        var pad = __instance._tactiPad == null ? null : __instance._tactiPad._animator;
+        if (pad != null) Tune(pad, 0, Pad, on, speed, "the notepad's");
+        var player = LocalPlayer.Animator;
+        if (player == null) return;
+        // The player's notepad layer is found by name once per animator.
+        if (player.Pointer != _playerAnimator)
+        {
+            _playerAnimator = player.Pointer;
+            _playerLayer = player.GetLayerIndex("fullBodyActions");
+        }
+        if (_playerLayer < 0)
+        {
+            if (!_playerWarned) Plugin.Logger.LogWarning("Notepad: the player's layer fullBodyActions was not found; only Kelvin's and the notepad's animations are sped up.");
+            _playerWarned = true;
+        }
+        else if (Tune(player, _playerLayer, Player, on, speed, "your") == 1)
+        {
+            _playerSpedThisOrder = true;
+            if (!_playerShown) Plugin.Logger.LogInfo($"Notepad: your notepad animation played x{speed} (first time since load).");
+            _playerShown = true;
+        }
+        // When Kelvin's animation ends, yours should have been sped up during the order too.
+        if (kelvin != -1) return;
+        if (on && _playerLayer >= 0 && !_playerSpedThisOrder) ModLog.Once("player not sped", "Notepad: Kelvin's notepad animation was sped up but yours was not (its states were not found).", LogLevel.Warning);
+        _playerSpedThisOrder = false;
+    }
 
     private static int[] Hashes(string path, string[] states) => states.Select(s => Animator.StringToHash(path + s)).ToArray();
 

@@ -165,6 +165,13 @@ internal static class NotepadSwitch
     [HarmonyPatch(typeof(RobbyWorldUi), nameof(RobbyWorldUi.HandlePlayerInput))]
     private static class Skip
     {
+        // The target before the input, or int.MinValue when the order list is not selected.
+        private static void Prefix(RobbyWorldUi __instance, out int __state)
+        {
+            var order = OrderList(__instance);
+            __state = order == null ? int.MinValue : order._currentTarget;
+        }
+
         private static void Postfix(RobbyWorldUi __instance, int __state)
         {
             if (__state == int.MinValue) return;
