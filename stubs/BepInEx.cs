@@ -45,7 +45,7 @@ namespace BepInEx.Unity.IL2CPP
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Info }
 
     public class ManualLogSource
     {
@@ -67,10 +67,8 @@ namespace BepInEx.Configuration
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description;
-            Tags = tags;
         }
         public string Description { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class ConfigEntryBase

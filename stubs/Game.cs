@@ -107,8 +107,9 @@ namespace Sons.Gameplay
         private float _talkBlockedUntil;
         private float _readLeft;   // seconds of his reading animation left, at speed 1
 
-        public Robby(int id) : base("Robby")
+        public Robby(int id)
         {
+            name = "Robby";
             _actor.UniqueId = id;
             _tactiPad = new RobbyWorldUi(this);
             foreach (var (kind, amount, spots) in new[] { ("Log", 2, 2), ("Stick", 5, 5), ("Rock", 5, 5), ("Stone", 2, 2), ("Arrow", 5, 5), ("Berry", 5, 5), ("Spear", 5, 5), ("Fish", 1, 1), ("Radio", 1, 1) })
@@ -317,11 +318,9 @@ namespace Sons.Gui
     public static class HudMessage
     {
         public static string Text { get; private set; }
-        public static float Until { get; private set; }
         public static void Show(string text, float seconds)
         {
             Text = text;
-            Until = Time.time + seconds;
             Console.WriteLine($"[Screen ] {text} ({seconds:0.#} s)");
         }
     }

@@ -45,16 +45,10 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        public Component() { }
-        public Component(string name) : base(name) { }
         public Transform transform { get; } = new();
     }
 
-    public class MonoBehaviour : Component
-    {
-        public MonoBehaviour() { }
-        public MonoBehaviour(string name) : base(name) { }
-    }
+    public class MonoBehaviour : Component { }
 
     public struct Vector3
     {
@@ -63,7 +57,6 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y + z * z;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
     }
 

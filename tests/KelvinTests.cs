@@ -15,11 +15,8 @@ public class KelvinTests : GameTest
     [Fact]
     public void LoadWritesEveryOptionMigratesTheOldNotepadDefaultOnceAndPatchesTheGame()
     {
-        foreach (var (section, keys) in new[] { ("General", "Enabled"), ("Rest", "NoRestDuringOrders WaitForWorkSeconds NoSitDuringWorkOrders"), ("Notepad", "TalkAgainSeconds AnimationSpeedMultiplier"), ("Carry", "AmountMultiplier"), ("MassOrder", "AllowMassOrder RangeMeters HelpOnSameBuild"), ("Texts", "MassOrderOnText MassOrderOffText MassOrderRefusedText MessageSeconds"), ("Debug", "FullLogging") })
-        {
-            var part = Host.CfgAfterLoad.Split($"[{section}]")[1].Split("\n[")[0];
-            foreach (var key in keys.Split(' ')) Assert.Matches($"## .+\n# Default value: .*\n{key} = ", part);
-        }
+        foreach (var option in "General/Enabled Rest/NoRestDuringOrders Rest/WaitForWorkSeconds Rest/NoSitDuringWorkOrders Notepad/TalkAgainSeconds Notepad/AnimationSpeedMultiplier Carry/AmountMultiplier MassOrder/AllowMassOrder MassOrder/RangeMeters MassOrder/HelpOnSameBuild Texts/MassOrderOnText Texts/MassOrderOffText Texts/MassOrderRefusedText Texts/MessageSeconds Debug/FullLogging".Split(' '))
+            Assert.Matches($@"\[{option.Split('/')[0]}\][^\[]*\n## .+\n# Default value: .*\n{option.Split('/')[1]} = ", Host.CfgAfterLoad);
         Assert.Contains("# Default value: 5\nWaitForWorkSeconds = 5", Host.CfgAfterLoad);
         Assert.Contains("AnimationSpeedMultiplier = 1", Host.CfgAfterLoad);
         Assert.Equal(1f, Host.SpeedAfterLoad);
@@ -225,9 +222,8 @@ public class KelvinTests : GameTest
         Assert.Equal(5, Carry.Amount(5, 1f, out _));
         Assert.Equal(5, Carry.Amount(5, -2f, out _));
         Assert.Equal(1000, Carry.Amount(2, 500f, out var refused));
-        Assert.False(refused);
-        Assert.Equal(2, Carry.Amount(2, 501f, out refused));
-        Assert.True(refused);
+        Assert.Equal((2, false), (Carry.Amount(2, 501f, out var over), refused));
+        Assert.True(over);
         var one = new Vector3(1f, 2f, 3f);
         Assert.All(Carry.Spots(new[] { one }, 4), spot => Assert.Equal(one, spot));
         Assert.Empty(Carry.Spots(new Vector3[0], 4));
