@@ -27,12 +27,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     }
 }
 
-namespace Il2CppInterop.Runtime.Injection
-{
-    // Imported by the plug-in; it injects no class of its own.
-    public static class ClassInjector { }
-}
-
 namespace Il2CppInterop.Runtime
 {
     public static class Il2CppType

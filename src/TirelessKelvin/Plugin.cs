@@ -1,17 +1,9 @@
-using System;
 using System.IO;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
-using Sons.Ai.Vail;
-using TMPro;
-using UnityEngine;
-using UnityEngine.Localization.Settings;
-using Debug = UnityEngine.Debug;
 using BelneTro.SotfCommon;
 using TirelessKelvin.Patches;
 

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Sons.Ai.Vail;
 using Sons.Gameplay;
 using UnityEngine;
 using BelneTro.SotfCommon;
 using TirelessKelvin.Logic;
 using HashCode = System.HashCode;
-using Object = UnityEngine.Object;
 
 namespace TirelessKelvin.Patches;
 

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using BelneTro.SotfCommon;
-using BepInEx.Logging;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Sons.Ai.Vail;
 using Sons.Gameplay;
-using TirelessKelvin.Logic;
 using UnityEngine;
 
 namespace TirelessKelvin.Patches;
