@@ -9,10 +9,7 @@ using TirelessKelvin.Patches;
 
 namespace TirelessKelvin;
 
-/// <summary>
-/// Keep this version equal to Version below, which the load message uses.
-/// </summary>
-[BepInPlugin("galteno.sotf.tirelesskelvin", "TirelessKelvin", "0.4.3")]
+[BepInPlugin("galteno.sotf.tirelesskelvin", "TirelessKelvin", Version)]
 public class Plugin : BasePlugin
 {
     internal const string Version = "0.4.3";
