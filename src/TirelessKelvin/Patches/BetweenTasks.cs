@@ -98,7 +98,7 @@ internal static class BetweenTasks
         }
         var now = Time.time;
         // The order of his with a work order, if any.
-        VailControllerOverride order = null!;
+        VailControllerOverride order = null;
         var held = __instance._overrideControllers;
         // With the mod off, order stays null, so held sits are given back below.
         if (Plugin.Enabled.Value && held != null)

@@ -20,7 +20,7 @@ internal static class NotepadSwitch
     /// Carousel index of the notepad's order list.
     /// </summary>
     private const int Orders = 0;
-    private const int OrderOff = 100; // a new id, not one of the game's
+    private const int OurLineId = 100; // a new id, not one of the game's
     private static RobbyWorldUi _pad; // the open notepad the line was added to; null when there is none
     private static bool _shown;
     private static bool _copyDone;
@@ -51,8 +51,8 @@ internal static class NotepadSwitch
             ModLog.Once("no pad", "Mass order: Kelvin's notepad was not found; no mass order line.", LogLevel.Warning);
             return;
         }
-        // The line goes last with id OrderOff; FixWrapCopy and Skip find the list by that last id.
-        pad.AddMenuItem(Orders, OrderOff, Label(), -1);
+        // The line goes last with id OurLineId; FixWrapCopy and Skip find the list by that last id.
+        pad.AddMenuItem(Orders, OurLineId, Label(), -1);
         pad.UpdateVisuals();
         _pad = pad;
         // The wrap copy is fixed once per opening.
@@ -81,10 +81,9 @@ internal static class NotepadSwitch
         var extra = order._lastOption;
         // At least two game orders plus our line are needed so that count - 2 is a game order; for
         // example, with 3 lines, entries 0 and 1 are the game's and entry 2 is ours.
-        if (count < 3 || extra == null || order._optionIdList[count - 1] != OrderOff)
+        if (count < 3 || extra == null || order._optionIdList[count - 1] != OurLineId)
         {
-            const string note = "no wrap copy";
-            ModLog.Once(note, "Mass order: the order list is not as read (" + count + " lines, wrap copy " + (extra == null ? "missing" : "found") + ", last id " + (count > 0 ? order._optionIdList[count - 1] : -1) + "): the line above the first order is left as the game made it.", LogLevel.Warning);
+            ModLog.Once("no wrap copy", "Mass order: the order list is not as read (" + count + " lines, wrap copy " + (extra == null ? "missing" : "found") + ", last id " + (count > 0 ? order._optionIdList[count - 1] : -1) + "): the line above the first order is left as the game made it.", LogLevel.Warning);
             return;
         }
         var above = order._optionsList[count - 2].text;
@@ -105,7 +104,7 @@ internal static class NotepadSwitch
     /// to.
     /// </summary>
     private static bool OurLineSelected(RobbyWorldUi pad)
-        => _pad != null && pad != null && pad.Pointer == _pad.Pointer && pad.GetSelection(Orders) == OrderOff;
+        => _pad != null && pad != null && pad.Pointer == _pad.Pointer && pad.GetSelection(Orders) == OurLineId;
 
     // Flips the switch and, when asked, renames the line in the shown carousel.
     private static void Flip(RobbyWorldUi pad, string how, bool rename)
@@ -180,7 +179,7 @@ internal static class NotepadSwitch
             var n = order._optionsList.Count;
             var target = order._currentTarget;
             // Only the order list that ends with our line is corrected.
-            if (n < 3 || order._optionIdList[n - 1] != OrderOff) return; // not the carousel with our line
+            if (n < 3 || order._optionIdList[n - 1] != OurLineId) return; // not the carousel with our line
             var corrected = Notepad.SkipOurLine(__state, target, n);
             if (corrected == target) return;
             // Target, scroll and scroll start are moved together so none still points at our line.
@@ -190,7 +189,7 @@ internal static class NotepadSwitch
             if (!_skipShown)
             {
                 _skipShown = true;
-                Plugin.Logger.LogInfo($"Mass order: up on the first order went to the game's last order, past our line (first time since load).");
+                Plugin.Logger.LogInfo("Mass order: up on the first order went to the game's last order, past our line (first time since load).");
             }
             else ModLog.Trace("Mass order: up on the first order went to the game's last order, past our line.");
         }
